@@ -933,7 +933,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             .Append(contact)
             .ToArray();
 
-        await ReplaceProfileAsync(profile with { Contacts = contacts });
+        await ReplaceProfileAsync(profile with { QuickContacts = contacts });
         QuickContactName = string.Empty;
         QuickContactNumber = string.Empty;
         QuickContactDepartment = string.Empty;
@@ -949,7 +949,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         // Record equality is used here, so every entry equal to the given contact is removed.
         var contacts = profile.Contacts.Where(c => c != contact).ToArray();
-        await ReplaceProfileAsync(profile with { Contacts = contacts });
+        await ReplaceProfileAsync(profile with { QuickContacts = contacts });
         ShowNotification($"{contact.Name} foi removido dos contatos rápidos de {profile.Label}.");
     }
 

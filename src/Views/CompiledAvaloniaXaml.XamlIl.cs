@@ -48,13 +48,13 @@ namespace PrireTra.Desktop.Views
                 // A radius of 22 is half the 44 width and height, so the badge draws as a circle.
                 // Change these together.
                 avatar.CornerRadius = new CornerRadius(22, 22, 22, 22);
-                // Background, Text, Message and SubMessage resolve against the DataContext
-                // inherited from wherever the returned Border is placed.
-                avatar.Bind(Border.BackgroundProperty, new Binding("Background"));
+                // Color, Initials, Name and Department resolve against the DataContext, the
+                // quick contact inherited from wherever the returned Border is placed.
+                avatar.Bind(Border.BackgroundProperty, new Binding("Color"));
 
                 var avatarText = new TextBlock();
                 avatar.Child = avatarText;
-                avatarText.Bind(TextBlock.TextProperty, new Binding("Text"));
+                avatarText.Bind(TextBlock.TextProperty, new Binding("Initials"));
                 avatarText.Foreground = new ImmutableSolidColorBrush(4278456860);
                 avatarText.FontWeight = FontWeight.Bold;
                 avatarText.HorizontalAlignment = HorizontalAlignment.Center;
@@ -68,12 +68,12 @@ namespace PrireTra.Desktop.Views
 
                 var message = new TextBlock();
                 details.Children.Add(message);
-                message.Bind(TextBlock.TextProperty, new Binding("Message"));
+                message.Bind(TextBlock.TextProperty, new Binding("Name"));
                 message.FontWeight = FontWeight.SemiBold;
 
                 var subMessage = new TextBlock();
                 details.Children.Add(subMessage);
-                subMessage.Bind(TextBlock.TextProperty, new Binding("SubMessage"));
+                subMessage.Bind(TextBlock.TextProperty, new Binding("Department"));
                 subMessage.Foreground = new ImmutableSolidColorBrush(4286487726);
                 subMessage.FontSize = 11;
 
@@ -86,7 +86,7 @@ namespace PrireTra.Desktop.Views
                 // The command lives on the window's DataContext rather than on the entry, so the
                 // binding walks up to the nearest Window ancestor. Until the entry sits under a
                 // window, the command stays unresolved.
-                button.Bind(Button.CommandProperty, new Binding("DataContext.CopyCommand")
+                button.Bind(Button.CommandProperty, new Binding("DataContext.CallContactCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
@@ -99,7 +99,7 @@ namespace PrireTra.Desktop.Views
 
                 var buttonText = new TextBlock();
                 button.Content = buttonText;
-                buttonText.Text = "Ligar  {Binding Number}";
+                buttonText.Bind(TextBlock.TextProperty, new Binding("Number") { StringFormat = "Ligar  {0}" });
 
                 return root;
             }

@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     private partial class MainWindowViewBuilder
     {
         /// <summary>
-        /// Builds one call card. No binding names a source, so all of them resolve against the
+        /// Builds one recent-call card. No binding names a source, so all of them resolve against the
         /// DataContext the card inherits, one call item per card.
         /// </summary>
         public static object BuildContent(IServiceProvider serviceProvider)
@@ -51,8 +51,8 @@ public partial class MainWindow : Window
             };
             // No column is set, so the badge sits in column 0.
             grid.Children.Add(avatar);
-            // Each call supplies its own badge colour through its Brush property.
-            avatar.Bind(Border.BackgroundProperty, new Binding("Brush"));
+            // Each call supplies its own badge colour through its Color property.
+            avatar.Bind(Border.BackgroundProperty, new Binding("Color"));
             avatar.Child = new TextBlock
             {
                 Text = "☎",
@@ -68,12 +68,12 @@ public partial class MainWindow : Window
 
             var titleText = new TextBlock();
             infoPanel.Children.Add(titleText);
-            titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            titleText.Bind(TextBlock.TextProperty, new Binding("Name"));
             titleText.FontWeight = FontWeight.SemiBold;
 
             var subtitleText = new TextBlock();
             infoPanel.Children.Add(subtitleText);
-            subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitleText.Bind(TextBlock.TextProperty, new Binding("Number"));
             subtitleText.Foreground = new ImmutableSolidColorBrush(0xFF88A4B5);
             subtitleText.FontSize = 11;
 
@@ -84,11 +84,11 @@ public partial class MainWindow : Window
 
             var timerText = new TextBlock();
             statusPanel.Children.Add(timerText);
-            timerText.Bind(TextBlock.TextProperty, new Binding("TimerText"));
+            timerText.Bind(TextBlock.TextProperty, new Binding("Time"));
 
             var debugText = new TextBlock();
             statusPanel.Children.Add(debugText);
-            debugText.Bind(TextBlock.TextProperty, new Binding("DebugText"));
+            debugText.Bind(TextBlock.TextProperty, new Binding("Status"));
             debugText.Foreground = new ImmutableSolidColorBrush(0xFF6F8EA1);
             debugText.FontSize = 10;
             debugText.HorizontalAlignment = HorizontalAlignment.Right;
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             // The card's DataContext is a single call, so the command is looked up on the
             // enclosing Window's DataContext instead. A card not hosted in a Window gets no
             // command.
-            hangupButton.Bind(Button.CommandProperty, new Binding("DataContext.HangupCommand")
+            hangupButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteRecentCallCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
                 }
             });
             // An empty-path binding passes the card's own DataContext, the call item, as the
-            // parameter, which lets one shared command know which call to hang up.
+            // parameter, which lets one shared command know which call to delete.
             hangupButton.Bind(Button.CommandParameterProperty, new Binding());
             hangupButton.Padding = new Thickness(8, 4, 8, 4);
             hangupButton.Margin = new Thickness(8, 0, 0, 0);

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
 {
     private partial class MainWindowViewBuilder
     {
-        // Card of a voice in the list: badge, name/description and label
+        // Card of a quick contact in the list: badge, name/department and number
         public static object BuildVoiceItemTemplate(IServiceProvider serviceProvider)
         {
             // Stretch lets the grid span the full button width, so the label column sits at the
@@ -23,17 +23,17 @@ public partial class MainWindow : Window
                 Padding                    = new Thickness(8, 8, 8, 8),
                 Margin                     = new Thickness(0, 0, 0, 5)
             };
-            // The item's own DataContext is the voice, so the command is looked up on the
+            // The item's own DataContext is the contact, so the command is looked up on the
             // DataContext of the enclosing Window. A different host type would leave the binding
             // unresolved.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.SelectVoiceCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.CallContactCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
-            // A path-less binding passes the voice item itself as the command parameter.
+            // A path-less binding passes the contact itself as the command parameter.
             button.Bind(Button.CommandParameterProperty, new Binding());
 
-            // Columns: badge, text taking the leftover width, label. The star column bounds the
+            // Columns: badge, text taking the leftover width, number. The star column bounds the
             // name so its trimming can apply.
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             button.Content = grid;
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 Height       = 30,
                 CornerRadius = new CornerRadius(15, 15, 15, 15)
             };
-            badge.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+            badge.Bind(Border.BackgroundProperty, new Binding("Color"));
             grid.Children.Add(badge);
 
             var initials = new TextBlock
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(info, 1);
             grid.Children.Add(info);
 
-            // Long names end in an ellipsis instead of pushing the label out of view.
+            // Long names end in an ellipsis instead of pushing the number out of view.
             var name = new TextBlock
             {
                 FontSize     = 11,
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 FontSize   = 9,
                 Foreground = new ImmutableSolidColorBrush(0xFF7895A8u)
             };
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Department"));
             info.Children.Add(description);
 
             var label = new TextBlock
@@ -92,13 +92,13 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(label, 2);
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Number"));
             grid.Children.Add(label);
 
             return button;
         }
 
-        // Compact row with name/label and a remove button
+        // Compact row with name/number and a remove button
         public static object BuildRemoveRowTemplate(IServiceProvider serviceProvider)
         {
             var grid = new Grid
@@ -119,19 +119,19 @@ public partial class MainWindow : Window
                 FontSize   = 8,
                 Foreground = new ImmutableSolidColorBrush(0xFF7F9EAFu)
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Number"));
             info.Children.Add(label);
 
             var removeButton = new Button { Padding = new Thickness(7, 3, 7, 3) };
             Grid.SetColumn(removeButton, 1);
             removeButton.Classes.Add("danger");
-            // Same window-level lookup as the card's select command, here resolving
-            // RemoveVoiceCommand.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveVoiceCommand")
+            // Same window-level lookup as the card's call command, here resolving
+            // RemoveQuickContactCommand.
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveQuickContactCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
-            // The row's voice item becomes the parameter of the remove command.
+            // The row's contact becomes the parameter of the remove command.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
             removeButton.Content = new TextBlock
             {

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
-        InitializeComponent();
+        InitializeComponent(this);
         // Tunnel routing with handled events included lets tones play and Enter dial even when the
         // text box itself handles the input.
         DialNumberInput.AddHandler(InputElement.TextInputEvent, DialNumberTextInput, RoutingStrategies.Tunnel, handledEventsToo: true);

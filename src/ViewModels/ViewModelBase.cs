@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace PrireTra.Desktop.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}
