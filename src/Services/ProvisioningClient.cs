@@ -7,7 +7,11 @@ namespace PrireTra.Desktop.Services;
 
 public sealed class ProvisioningClient
 {
-    private const string BaseUrl = "https://provisioning.example/api/provisioning/pairings";
+    /// <summary>
+    /// PRIRETRA_PROVISIONING_URL, when set, replaces the pairings address.
+    /// </summary>
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("PRIRETRA_PROVISIONING_URL")
+        ?? "https://provisioning.example/api/provisioning/pairings";
     private readonly HttpClient _httpClient;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

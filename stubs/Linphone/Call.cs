@@ -76,7 +76,7 @@ public sealed partial class Call
         };
         core.Track(call);
         call.SetState(CallState.OutgoingInit, "Starting outgoing call");
-        call.Send("INVITE", call.Offer(parameters.VideoEnabled), call.OnInviteResponse);
+        call.SendSdp("INVITE", call.Offer(parameters.VideoEnabled), call.OnInviteResponse);
         call.SetState(CallState.OutgoingProgress, "Outgoing call in progress");
         return call;
     }
@@ -267,7 +267,7 @@ public sealed partial class Call
     /// Sends a request of this call; a 401 or 407 is answered once from the AuthInfo, a 2xx to an
     /// INVITE is acknowledged, and the final response goes to onFinal.
     /// </summary>
-    private void Send(string method, string body, Action<SipMessage>? onFinal) => Send(method, request =>
+    private void SendSdp(string method, string body, Action<SipMessage>? onFinal) => Send(method, request =>
     {
         request.Add("Content-Type", "application/sdp");
         request.Body = body;
@@ -387,7 +387,7 @@ public sealed partial class Call
         var before = State;
         _direction = direction;
         SetState(during, message);
-        Send("INVITE", Offer(Params?.VideoEnabled == true), response =>
+        SendSdp("INVITE", Offer(Params?.VideoEnabled == true), response =>
         {
             _reinviting = false;
             if (!IsOver)

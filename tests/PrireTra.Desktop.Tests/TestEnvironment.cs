@@ -1,0 +1,65 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using PrireTra.Desktop;
+using PrireTra.Desktop.Models;
+using PrireTra.Desktop.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestApplication(typeof(PrireTra.Desktop.Tests.TestEnvironment))]
+
+namespace PrireTra.Desktop.Tests;
+
+/// <summary>
+/// One data directory and one provisioning stand-in for the whole run, set before the program's
+/// stores read their paths; the SIP tests use the PBX from stubs/pbx on 127.0.0.1:5060.
+/// </summary>
+public static class TestEnvironment
+{
+    public static readonly string DataDirectory = Path.Combine(Path.GetTempPath(), "priretra-tests-" + Environment.ProcessId);
+    public static readonly Provisioning.ProvisioningServer Provisioning;
+
+    static TestEnvironment()
+    {
+        Directory.CreateDirectory(DataDirectory);
+        Environment.SetEnvironmentVariable("PRIRETRA_DATA_DIRECTORY", DataDirectory);
+        Environment.SetEnvironmentVariable("HOME", DataDirectory);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataDirectory, "xdg"));
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(DataDirectory, "Documents"));
+        Provisioning = new Provisioning.ProvisioningServer(18089, ["ACME"], TimeSpan.FromSeconds(4));
+        Environment.SetEnvironmentVariable("PRIRETRA_PROVISIONING_URL", Provisioning.PairingsUrl);
+    }
+
+    [ModuleInitializer]
+    internal static void Initialize() => RuntimeHelpers.RunClassConstructor(typeof(TestEnvironment).TypeHandle);
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestEnvironment).Assembly);
+
+    /// <summary>Runs on the UI thread, where the view model and its timers live.</summary>
+    public static Task<T> OnUi<T>(Func<Task<T>> action) => Session.Dispatch(action, CancellationToken.None);
+
+    public static Task OnUi(Func<Task> action) => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
+
+    /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
+    public static async Task Until(Func<bool> condition, string what, int seconds = 15)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Esperado: " + what);
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Clears what the program keeps in the data directory.</summary>
+    public static void ResetData()
+    {
+        foreach (var file in Directory.GetFiles(DataDirectory)) File.Delete(file);
+    }
+
+    public static SipCredentials Pbx(string user, string? password = null, string transport = "udp") =>
+        new("127.0.0.1", user, password ?? "senha" + user, transport == "tls", "Ramal " + user, transport);
+}
