@@ -54,7 +54,6 @@ public sealed class LoggingService
 
     internal void Write(string domain, LogLevel level, string message)
     {
-        File.AppendAllText("/tmp/sip.log", message + "\n----\n");
         if ((LogLevelMask & (uint)level) != 0) Listener.OnLogMessageWritten?.Invoke(this, domain, level, message);
     }
 }

@@ -11,12 +11,13 @@ public sealed class SoftphoneTests : IDisposable
 
     public void Dispose()
     {
+        // Unregistering needs the engine's loop for the PBX's challenge, so the phones stop after.
         foreach (var phone in _phones)
         {
             try { phone.Disconnect(); } catch { }
-            phone.Dispose();
         }
         Thread.Sleep(300);
+        foreach (var phone in _phones) phone.Dispose();
     }
 
     private async Task<LinphoneSoftphoneService> Phone(string user, string transport = "udp")
@@ -55,5 +56,158 @@ public sealed class SoftphoneTests : IDisposable
         a.Hangup();
         await CallState(b, DesktopCallState.Idle, "destino livre");
         Assert.Equal("Chamada encerrada", b.Snapshot.Status);
+    }
+
+    [Fact]
+    public async Task Registration_FailsWithItsReason()
+    {
+        var wrong = new LinphoneSoftphoneService();
+        var tls = new LinphoneSoftphoneService();
+        _phones.AddRange([wrong, tls]);
+        wrong.Initialize();
+        tls.Initialize();
+        await wrong.RegisterAsync(Pbx("200", "errada"));
+        await tls.RegisterAsync(Pbx("201", transport: "tls"));
+        await Until(() => wrong.Snapshot.Registration == DesktopRegistrationState.Failed, "senha errada recusada");
+        await Until(() => tls.Snapshot.Registration == DesktopRegistrationState.Failed, "TLS recusado");
+        Assert.StartsWith("Falha no registro · ", wrong.Snapshot.Status);
+        Assert.Contains("TLS", tls.Snapshot.Status);
+        Assert.Throws<InvalidOperationException>(() => wrong.Call("201", false));
+    }
+
+    [Fact]
+    public async Task Hold_ShowsOnBothSidesAndResumes()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        await Connect(a, b, "201");
+        a.ToggleHold();
+        Assert.True(a.Snapshot.IsHeld);
+        await CallState(b, DesktopCallState.Paused, "destino em espera");
+        a.ToggleHold();
+        await CallState(b, DesktopCallState.Connected, "destino retomado");
+        Assert.Equal(DesktopCallState.Connected, a.Snapshot.Call);
+        Assert.False(a.Snapshot.IsHeld);
+    }
+
+    [Fact]
+    public async Task DoNotDisturb_DeclinesAsBusy()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        b.SetDoNotDisturb(true);
+        Assert.Equal("Online · Não Perturbe ativo", b.Snapshot.Status);
+        a.Call("201", false);
+        await Until(() => a.Snapshot.Status == "Falha na chamada · Busy Here", "ocupado");
+        Assert.Equal(DesktopCallState.Idle, b.Snapshot.Call);
+    }
+
+    [Fact]
+    public async Task CallerCancel_And_Decline_EndBothSides()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        a.Call("201", false);
+        await CallState(b, DesktopCallState.Ringing, "destino tocando");
+        a.Hangup();
+        await CallState(b, DesktopCallState.Idle, "chamada cancelada no destino");
+        a.Call("201", false);
+        await CallState(b, DesktopCallState.Ringing, "destino tocando de novo");
+        b.Decline();
+        await Until(() => a.Snapshot.Status == "Falha na chamada · Decline", "recusada na origem");
+    }
+
+    [Fact]
+    public async Task Transfer_SendsTheOtherPartyToTheDestination()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        var c = await Phone("202");
+        await Connect(a, b, "201");
+        a.Transfer("202");
+        await CallState(a, DesktopCallState.Idle, "quem transferiu sai da chamada");
+        await CallState(c, DesktopCallState.Ringing, "destino da transferência tocando");
+        Assert.Equal("201", c.Snapshot.RemoteNumber);
+        c.Answer(false);
+        await CallState(b, DesktopCallState.Connected, "transferido em ligação");
+        Assert.Equal("202", b.Snapshot.RemoteNumber);
+    }
+
+    [Fact]
+    public async Task Conference_HoldsTheFirstCallAndJoinsTheSecond()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        var c = await Phone("202");
+        await Connect(a, b, "201");
+        Assert.Throws<InvalidOperationException>(a.StartConference);
+        a.ToggleHold();
+        await CallState(b, DesktopCallState.Paused, "primeira chamada em espera");
+        a.Call("202", false);
+        await CallState(c, DesktopCallState.Ringing, "segundo participante tocando");
+        c.Answer(false);
+        await CallState(c, DesktopCallState.Connected, "segundo participante");
+        a.StartConference();
+        await CallState(b, DesktopCallState.Connected, "primeira chamada retomada na conferência");
+        a.Hangup();
+        await CallState(b, DesktopCallState.Idle, "conferência encerrada para o primeiro");
+        await CallState(c, DesktopCallState.Idle, "conferência encerrada para o segundo");
+    }
+
+    [Fact]
+    public async Task InviteToConference_JoinsWhenTheParticipantAnswers()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        var c = await Phone("202");
+        await Connect(a, b, "201");
+        a.InviteToConference("202");
+        await CallState(b, DesktopCallState.Paused, "chamada original em espera");
+        await CallState(c, DesktopCallState.Ringing, "participante tocando");
+        c.Answer(false);
+        await CallState(b, DesktopCallState.Connected, "chamada original de volta na conferência");
+        Assert.False(a.Snapshot.IsHeld);
+    }
+
+    [Fact]
+    public async Task InCallControls_MuteDtmfAndRecording()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        await Connect(a, b, "201");
+        a.ToggleMute();
+        Assert.True(a.Snapshot.IsMuted);
+        a.SendDtmf('5');
+        Assert.Equal("Gravação iniciada.", a.ToggleRecording());
+        Assert.True(a.Snapshot.IsRecording);
+        var recordings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "PrireTra", "Gravações");
+        Assert.Contains(Directory.GetFiles(recordings), file => file.EndsWith("_201.mkv"));
+        a.ToggleRecording();
+        Assert.False(a.Snapshot.IsRecording);
+        await Task.Delay(300);
+        Assert.Equal(DesktopCallState.Connected, b.Snapshot.Call);
+    }
+
+    [Fact]
+    public async Task VideoCall_OffersVideoAndIsAnsweredWithIt()
+    {
+        var a = await Phone("200");
+        var b = await Phone("201");
+        a.Call("201", true);
+        await CallState(b, DesktopCallState.Ringing, "destino tocando");
+        Assert.True(b.Snapshot.HasVideo);
+        b.Answer(true);
+        await CallState(a, DesktopCallState.Connected, "origem");
+        await Until(() => a.Snapshot.Status == "Vídeo conectado", "vídeo conectado");
+        Assert.True(a.Snapshot.HasVideo);
+    }
+
+    [Fact]
+    public async Task Calls_ToNobody_FailAsNotFound()
+    {
+        var a = await Phone("200");
+        a.Call("*8", false);
+        await Until(() => a.Snapshot.Status == "Falha na chamada · Not Found", "*8 sem destino no PABX");
+        Assert.Equal(DesktopCallState.Idle, a.Snapshot.Call);
     }
 }
