@@ -1254,8 +1254,8 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
 
         var mapped = state switch
         {
-            CallState.IncomingReceived or CallState.IncomingEarlyMedia => DesktopCallState.Ringing,
-            CallState.OutgoingInit or CallState.OutgoingProgress or CallState.OutgoingRinging or CallState.OutgoingEarlyMedia => DesktopCallState.Outgoing,
+            CallState.IncomingReceived or CallState.IncomingEarlyMedia or CallState.OutgoingRinging or CallState.OutgoingEarlyMedia => DesktopCallState.Ringing,
+            CallState.OutgoingInit or CallState.OutgoingProgress => DesktopCallState.Outgoing,
             CallState.Connected or CallState.StreamsRunning => DesktopCallState.Connected,
             CallState.Paused or CallState.PausedByRemote => DesktopCallState.Paused,
             CallState.Error or CallState.End or CallState.Released => DesktopCallState.Ended,

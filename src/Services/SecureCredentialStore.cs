@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using PrireTra.Desktop.Models;
 
@@ -18,15 +17,16 @@ public sealed class SecureCredentialStore
             ? $"{credentials.Username.Trim()}@{credentials.Server.Trim()}"
             : credentials.DisplayName.Trim();
 
-    public async Task<SipAccountVault> LoadVaultAsync()
+    /// <summary>Reads off the UI thread; an empty vault when none is stored.</summary>
+    public Task<SipAccountVault> LoadVaultAsync() => Task.Run(() =>
     {
         var path = VaultPath;
         if (!File.Exists(path)) return new SipAccountVault([], string.Empty);
-        var bytes = await File.ReadAllBytesAsync(path);
+        var bytes = File.ReadAllBytes(path);
         if (OperatingSystem.IsWindows())
             bytes = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
         return JsonSerializer.Deserialize<SipAccountVault>(bytes) ?? new SipAccountVault([], string.Empty);
-    }
+    });
 
     public async Task SaveVaultAsync(SipAccountVault vault)
     {

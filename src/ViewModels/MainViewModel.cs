@@ -217,11 +217,12 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             }
 
             AutoStartService.SetEnabled(StartWithSystem);
-            // Engine initialisation runs off the UI thread. Audio preferences, do-not-disturb and
-            // devices are applied only after it completes.
+            // Do-not-disturb goes first, so the engine's first snapshot already carries it. Engine
+            // initialisation runs off the UI thread; audio preferences and devices are applied only
+            // after it completes.
+            _softphone.SetDoNotDisturb(IsDoNotDisturb);
             await Task.Run(_softphone.Initialize);
             ApplyAudioPreferences();
-            _softphone.SetDoNotDisturb(IsDoNotDisturb);
             RefreshDevices();
             _vault = await _credentialStore.LoadVaultAsync();
             // With no stored accounts nothing is registered, and the status invites activation.

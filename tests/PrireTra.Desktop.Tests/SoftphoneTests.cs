@@ -37,7 +37,7 @@ public sealed class SoftphoneTests : IDisposable
     {
         caller.Call(number, false);
         await CallState(callee, DesktopCallState.Ringing, "destino tocando");
-        await CallState(caller, DesktopCallState.Outgoing, "origem chamando");
+        await CallState(caller, DesktopCallState.Ringing, "origem ouvindo tocar");
         callee.Answer(false);
         await CallState(caller, DesktopCallState.Connected, "origem");
         await CallState(callee, DesktopCallState.Connected, "destino");

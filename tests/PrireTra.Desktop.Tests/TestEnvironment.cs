@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using PrireTra.Desktop;
 using PrireTra.Desktop.Models;
 using PrireTra.Desktop.Services;
+using PrireTra.Desktop.ViewModels;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,7 +19,7 @@ namespace PrireTra.Desktop.Tests;
 public static class TestEnvironment
 {
     public static readonly string DataDirectory = Path.Combine(Path.GetTempPath(), "priretra-tests-" + Environment.ProcessId);
-    public static readonly Provisioning.ProvisioningServer Provisioning;
+    public static readonly Provisioning.ProvisioningServer ProvisioningStandIn;
 
     static TestEnvironment()
     {
@@ -27,8 +28,8 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", DataDirectory);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataDirectory, "xdg"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(DataDirectory, "Documents"));
-        Provisioning = new Provisioning.ProvisioningServer(18089, ["ACME"], TimeSpan.FromSeconds(4));
-        Environment.SetEnvironmentVariable("PRIRETRA_PROVISIONING_URL", Provisioning.PairingsUrl);
+        ProvisioningStandIn = new Provisioning.ProvisioningServer(18089, ["ACME"], TimeSpan.FromSeconds(8));
+        Environment.SetEnvironmentVariable("PRIRETRA_PROVISIONING_URL", ProvisioningStandIn.PairingsUrl);
     }
 
     [ModuleInitializer]
@@ -58,6 +59,26 @@ public static class TestEnvironment
     public static void ResetData()
     {
         foreach (var file in Directory.GetFiles(DataDirectory)) File.Delete(file);
+    }
+
+    /// <summary>A view model as the program starts it, once its start-up has run.</summary>
+    public static async Task<MainViewModel> StartViewModel()
+    {
+        var viewModel = new MainViewModel();
+        await Until(() => viewModel.StatusText != "Preparando telefonia", "telefonia iniciada");
+        return viewModel;
+    }
+
+    /// <summary>Adds an account of the PBX through the manual login, as a user fills it in.</summary>
+    public static async Task ManualLogin(MainViewModel viewModel, string user)
+    {
+        viewModel.ManualServer = "127.0.0.1";
+        viewModel.ManualUser = user;
+        viewModel.ManualPassword = "senha" + user;
+        viewModel.ManualName = "Ramal " + user;
+        viewModel.ManualTransport = "UDP";
+        await viewModel.ManualLoginCommand.ExecuteAsync(null);
+        await Until(() => viewModel.SipAccounts.Any(a => a.Username == user && a.RegistrationText == "Online"), user + " online");
     }
 
     public static SipCredentials Pbx(string user, string? password = null, string transport = "udp") =>
