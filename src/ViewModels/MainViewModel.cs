@@ -228,6 +228,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             // With no stored accounts nothing is registered, and the status invites activation.
             if (_vault.Accounts.Count == 0)
             {
+                // The snapshots the engine posted while starting run first, so they can't
+                // overwrite this status afterwards.
+                await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
                 StatusText = "Pronto para ativar";
                 StatusDetail = "Use o código da empresa ou configuração manual";
                 StatusBrush = Brush.Parse("#F2B84B");

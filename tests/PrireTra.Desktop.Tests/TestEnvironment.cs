@@ -61,11 +61,14 @@ public static class TestEnvironment
         foreach (var file in Directory.GetFiles(DataDirectory)) File.Delete(file);
     }
 
-    /// <summary>A view model as the program starts it, once its start-up has run.</summary>
+    /// <summary>
+    /// A view model as the program starts it, once its start-up has run: ready to activate, or
+    /// registering its stored accounts.
+    /// </summary>
     public static async Task<MainViewModel> StartViewModel()
     {
         var viewModel = new MainViewModel();
-        await Until(() => viewModel.StatusText != "Preparando telefonia", "telefonia iniciada");
+        await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada");
         return viewModel;
     }
 
