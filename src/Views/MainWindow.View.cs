@@ -184,6 +184,9 @@ public partial class MainWindow
         };
         controls.Bind(IsVisibleProperty, new Binding("!IsIncoming"));
 
+        var incomingAccount = Label("IncomingAccountText", 11, Muted);
+        incomingAccount.Bind(IsVisibleProperty, new Binding("IsIncoming"));
+
         var bars = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, Height = 62, HorizontalAlignment = HorizontalAlignment.Center };
         for (var i = 1; i <= 8; i++)
         {
@@ -214,7 +217,7 @@ public partial class MainWindow
                 Label("CallStatusText", 12, Accent, FontWeight.SemiBold),
                 Label("RemoteName", 22, null, FontWeight.Bold),
                 Label("RemoteNumber", 14, Muted),
-                Label("IncomingAccountText", 11, Muted),
+                incomingAccount,
                 Label("CallDuration", 28, null, FontWeight.Light),
                 incoming,
                 controls,
