@@ -74,7 +74,9 @@ internal static class WindowsNativeVideoWindow
     public static bool TryFindAndConfigure(nint coreWindow, nint host, out nint selected)
     {
         selected = IsUsable(coreWindow) ? coreWindow : TryFindRenderWindows(host, out var remote, out _) ? remote : nint.Zero;
-        return IsUsable(selected) && ShowWindow(selected, SwShowNoActivate) | true;
+        if (!IsUsable(selected)) return false;
+        ShowWindow(selected, SwShowNoActivate);
+        return true;
     }
 
     /// <summary>Keeps the preview off the taskbar and shows it without taking focus.</summary>

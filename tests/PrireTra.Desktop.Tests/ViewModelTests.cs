@@ -124,6 +124,8 @@ public sealed class ViewModelTests
         await viewModel.ToggleRamalCommand.ExecuteAsync(null);
         await Until(() => !viewModel.IsOnline, "ramal desligado");
         Assert.Equal("Ativar ramal", viewModel.RamalActionText);
+        viewModel.CaptureQueueCallCommand.Execute(null);
+        Assert.Equal("Ative uma conta SIP antes de capturar uma chamada.", viewModel.Notification);
         await viewModel.ToggleRamalCommand.ExecuteAsync(null);
         await Until(() => viewModel.IsOnline, "ramal ligado de novo");
 
