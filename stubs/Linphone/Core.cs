@@ -19,7 +19,7 @@ public sealed class Account
 {
     internal Account(AccountParams parameters) => Params = parameters;
     public AccountParams? Params { get; }
-    public RegistrationState State { get; internal set; }
+    internal RegistrationState State { get; set; }
     internal IPEndPoint? Server;
     internal bool Added;
     internal long RefreshAt = long.MaxValue;

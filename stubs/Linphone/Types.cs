@@ -1,13 +1,13 @@
 // Stand-in for the Linphone SDK's C# wrapper (namespace Linphone), which no registry serves.
 // This file: the factory, logging, configuration and the plain value types the program uses.
 // Media, devices and video are plain stand-ins: no RTP, sound or camera.
-using System.Text;
 
 namespace Linphone;
 
 public static class LinphoneWrapper
 {
-    public static void forceUtf8() => Console.OutputEncoding = Encoding.UTF8;
+    /// <summary>The stand-in hands no strings to native code, so there is nothing to switch.</summary>
+    public static void forceUtf8() { }
 }
 
 [Flags]
@@ -16,16 +16,15 @@ public enum RegistrationState { None, Progress, Ok, Cleared, Failed, Refreshing 
 public enum CallState
 {
     Idle, IncomingReceived, OutgoingInit, OutgoingProgress, OutgoingRinging, OutgoingEarlyMedia, Connected,
-    StreamsRunning, Pausing, Paused, Resuming, Referred, Error, End, PausedByRemote, UpdatedByRemote,
-    IncomingEarlyMedia, Updating, Released,
+    StreamsRunning, Pausing, Paused, Resuming, Error, End, PausedByRemote, IncomingEarlyMedia, Updating, Released,
 }
-public enum Reason { None, NoResponse, Forbidden, Declined, NotFound, NotAnswered, Busy, IOError, Unauthorized, Unknown }
-public enum MediaDirection { Invalid = -1, Inactive, SendOnly, RecvOnly, SendRecv }
+public enum Reason { None, NoResponse, Forbidden, Declined, NotFound, NotAnswered, Busy, Unauthorized, Unknown }
+public enum MediaDirection { Inactive, SendOnly, RecvOnly, SendRecv }
 public enum MediaEncryption { None, Srtp }
 public enum TransportType { Udp, Tcp, Tls }
 [Flags]
 public enum AudioDeviceCapabilities { CapabilityRecord = 1, CapabilityPlay = 2 }
-public enum AudioDeviceType { Unknown, Microphone, Speaker }
+public enum AudioDeviceType { Microphone, Speaker }
 
 public sealed class Factory
 {
@@ -134,10 +133,10 @@ public sealed class AuthInfo(string username, string password, string? realm, st
 public sealed class Address
 {
     public string? DisplayName { get; set; }
-    public string Scheme { get; private set; } = "sip";
+    internal string Scheme { get; private set; } = "sip";
     public string? Username { get; private set; }
     public string Domain { get; private set; } = string.Empty;
-    public int Port { get; private set; }
+    internal int Port { get; private set; }
     internal string UriParameters { get; private set; } = string.Empty;
 
     public TransportType Transport
@@ -159,7 +158,7 @@ public sealed class Address
     /// <summary>The URI without its parameters, as an address of record.</summary>
     internal string BareUri => $"{Scheme}:{(Username is null ? string.Empty : Username + "@")}{Domain}{(Port > 0 ? ":" + Port : string.Empty)}";
 
-    public string AsString() => string.IsNullOrEmpty(DisplayName) ? $"<{Uri}>" : $"\"{DisplayName}\" <{Uri}>";
+    internal string AsString() => string.IsNullOrEmpty(DisplayName) ? $"<{Uri}>" : $"\"{DisplayName}\" <{Uri}>";
 
     public override string ToString() => AsString();
 
