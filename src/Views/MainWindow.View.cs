@@ -408,8 +408,6 @@ public partial class MainWindow
     /// <summary>Server, user, password, name and transport, shared by activation and settings.</summary>
     private static Control ManualLoginFields(string submit)
     {
-        var password = Field("Senha", "ManualPassword");
-        ((TextBox)((StackPanel)password).Children[1]).PasswordChar = '•';
         var status = Label("ManualLoginStatus", 11, Muted);
         status.TextWrapping = TextWrapping.Wrap;
         var login = Action(submit, "ManualLoginCommand", "success", stretch: true);
@@ -424,7 +422,7 @@ public partial class MainWindow
             {
                 Field("Servidor SIP", "ManualServer"),
                 Field("Conta SIP (ramal)", "ManualUser"),
-                password,
+                Field("Senha", "ManualPassword", '•'),
                 Field("Nome de exibição", "ManualName"),
                 new StackPanel { Spacing = 4, Children = { Hint("Transporte"), transport } },
                 login,
@@ -480,9 +478,9 @@ public partial class MainWindow
         return list;
     }
 
-    private static Control Field(string label, string path)
+    private static Control Field(string label, string path, char passwordChar = default)
     {
-        var box = new TextBox { PlaceholderText = label };
+        var box = new TextBox { PlaceholderText = label, PasswordChar = passwordChar };
         box.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         return new StackPanel { Spacing = 4, Children = { Hint(label), box } };
     }

@@ -53,6 +53,7 @@ public sealed class Core
     private readonly Dictionary<string, (SipMessage? Response, long Expires)> _served = [];
     private readonly Dictionary<string, Call> _dialogs = [];
     private readonly ConcurrentDictionary<IPEndPoint, TcpLink> _links = new();
+    private readonly Dictionary<IPEndPoint, string> _localAddresses = [];
     private readonly AudioDevice[] _devices =
     [
         new("Microfone (substituto)", AudioDeviceType.Microphone, AudioDeviceCapabilities.CapabilityRecord),
@@ -265,11 +266,13 @@ public sealed class Core
         Post(() => Listener.OnAccountRegistrationStateChanged?.Invoke(this, account, state, message));
     }
 
+    /// <summary>The local address that reaches the peer, found once by routing a UDP socket to it.</summary>
     internal string LocalAddressFor(IPEndPoint peer)
     {
+        if (_localAddresses.TryGetValue(peer, out var known)) return known;
         using var probe = new Socket(peer.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
         probe.Connect(peer);
-        return ((IPEndPoint)probe.LocalEndPoint!).Address.ToString();
+        return _localAddresses[peer] = ((IPEndPoint)probe.LocalEndPoint!).Address.ToString();
     }
 
     internal string ContactFor(Account? account, IPEndPoint peer, TransportType transport) =>

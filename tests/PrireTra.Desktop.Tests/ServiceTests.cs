@@ -83,9 +83,7 @@ public sealed class ServiceTests
     [Fact]
     public async Task ServerAddresses_AcceptUriFormsAndRefuseBadPorts()
     {
-        var phone = new LinphoneSoftphoneService();
-        phone.Initialize();
-        await phone.RegisterAsync(Pbx("202") with { Server = "sip:202@127.0.0.1:5060;transport=udp" });
+        var phone = await StartPhone(Pbx("202") with { Server = "sip:202@127.0.0.1:5060;transport=udp" });
         await Until(() => phone.Snapshot.Registration == DesktopRegistrationState.Online, "registrado pela URI completa");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => phone.RegisterAsync(Pbx("202") with { Server = "127.0.0.1:70000" }));
         Assert.Equal("A porta SIP deve estar entre 1 e 65535.", error.Message);

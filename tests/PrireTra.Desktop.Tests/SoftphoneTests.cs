@@ -22,10 +22,8 @@ public sealed class SoftphoneTests : IDisposable
 
     private async Task<LinphoneSoftphoneService> Phone(string user, string transport = "udp")
     {
-        var phone = new LinphoneSoftphoneService();
+        var phone = await StartPhone(Pbx(user, transport: transport));
         _phones.Add(phone);
-        phone.Initialize();
-        await phone.RegisterAsync(Pbx(user, transport: transport));
         await Until(() => phone.Snapshot.Registration == DesktopRegistrationState.Online, user + " online");
         return phone;
     }
@@ -61,13 +59,9 @@ public sealed class SoftphoneTests : IDisposable
     [Fact]
     public async Task Registration_FailsWithItsReason()
     {
-        var wrong = new LinphoneSoftphoneService();
-        var tls = new LinphoneSoftphoneService();
+        var wrong = await StartPhone(Pbx("200", "errada"));
+        var tls = await StartPhone(Pbx("201", transport: "tls"));
         _phones.AddRange([wrong, tls]);
-        wrong.Initialize();
-        tls.Initialize();
-        await wrong.RegisterAsync(Pbx("200", "errada"));
-        await tls.RegisterAsync(Pbx("201", transport: "tls"));
         await Until(() => wrong.Snapshot.Registration == DesktopRegistrationState.Failed, "senha errada recusada");
         await Until(() => tls.Snapshot.Registration == DesktopRegistrationState.Failed, "TLS recusado");
         Assert.StartsWith("Falha no registro · ", wrong.Snapshot.Status);

@@ -84,6 +84,15 @@ public static class TestEnvironment
         await Until(() => viewModel.SipAccounts.Any(a => a.Username == user && a.RegistrationText == "Online"), user + " online");
     }
 
+    /// <summary>A started phone registering the given account at the PBX.</summary>
+    public static async Task<LinphoneSoftphoneService> StartPhone(SipCredentials credentials)
+    {
+        var phone = new LinphoneSoftphoneService();
+        phone.Initialize();
+        await phone.RegisterAsync(credentials);
+        return phone;
+    }
+
     public static SipCredentials Pbx(string user, string? password = null, string transport = "udp") =>
         new("127.0.0.1", user, password ?? "senha" + user, transport == "tls", "Ramal " + user, transport);
 }

@@ -143,9 +143,7 @@ public sealed class ViewModelTests
     public Task AudioCall_FromTheKeypad_ShowsItsProgressQualityAndEndsInRecents() => OnUi(async () =>
     {
         ResetData();
-        var callee = new LinphoneSoftphoneService();
-        callee.Initialize();
-        await callee.RegisterAsync(Pbx("201"));
+        var callee = await StartPhone(Pbx("201"));
         var viewModel = await StartViewModel();
         await ManualLogin(viewModel, "200");
         foreach (var digit in "2019") viewModel.AppendDigitCommand.Execute(digit.ToString());
@@ -185,9 +183,7 @@ public sealed class ViewModelTests
     public Task IncomingCall_ShowsTheCallerAndIsAnswered_AndDoNotDisturbIsKept() => OnUi(async () =>
     {
         ResetData();
-        var caller = new LinphoneSoftphoneService();
-        caller.Initialize();
-        await caller.RegisterAsync(Pbx("200"));
+        var caller = await StartPhone(Pbx("200"));
         var viewModel = await StartViewModel();
         await ManualLogin(viewModel, "201");
         await Until(() => caller.Snapshot.Registration == DesktopRegistrationState.Online, "200 online");
