@@ -222,6 +222,11 @@ public sealed class ViewModelTests
         viewModel.ManualTransport = "UDP";
         await viewModel.ManualLoginCommand.ExecuteAsync(null);
         Assert.Equal(4, viewModel.Contacts.Count);
+        viewModel.ShowSectionCommand.Execute("Contatos");
+        viewModel.CallContactCommand.Execute(viewModel.Contacts[1]);
+        Assert.True(viewModel.IsDialerVisible);
+        Assert.Equal("204", viewModel.DialNumber);
+        Assert.Equal("A conta 300@voice.jbmtelecom.example ainda não está online.", viewModel.Notification);
 
         viewModel.QuickContactName = "Ana maria Souza";
         viewModel.QuickContactNumber = "(11) 98765-4321";
