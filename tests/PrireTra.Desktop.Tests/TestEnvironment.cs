@@ -68,7 +68,8 @@ public static class TestEnvironment
     public static async Task<MainViewModel> StartViewModel()
     {
         var viewModel = new MainViewModel();
-        await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada");
+        try { await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada"); }
+        catch (TimeoutException timeout) { throw new TimeoutException($"{timeout.Message} ({viewModel.StatusText} / {viewModel.StatusDetail})"); }
         return viewModel;
     }
 
