@@ -23,6 +23,9 @@ public static class TestEnvironment
 
     static TestEnvironment()
     {
+        // Several phones, their engines and the UI share two cores; start-up work must not wait for
+        // the thread pool to grow.
+        ThreadPool.SetMinThreads(16, 16);
         Directory.CreateDirectory(DataDirectory);
         Environment.SetEnvironmentVariable("PRIRETRA_DATA_DIRECTORY", DataDirectory);
         Environment.SetEnvironmentVariable("HOME", DataDirectory);
@@ -68,7 +71,7 @@ public static class TestEnvironment
     public static async Task<MainViewModel> StartViewModel()
     {
         var viewModel = new MainViewModel();
-        try { await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada"); }
+        try { await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada", 30); }
         catch (TimeoutException timeout) { throw new TimeoutException($"{timeout.Message} ({viewModel.StatusText} / {viewModel.StatusDetail})"); }
         return viewModel;
     }
