@@ -149,12 +149,7 @@ internal sealed class SipMessage
     /// </summary>
     public static string DigestAnswer(string challenge, string method, string uri, string username, string password)
     {
-        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var part in SplitList(challenge.Trim()[(challenge.Trim().IndexOf(' ') + 1)..]))
-        {
-            var pair = part.Split('=', 2);
-            if (pair.Length == 2) values[pair[0].Trim()] = pair[1].Trim().Trim('"');
-        }
+        var values = ChallengeValues(challenge);
         var realm = values.GetValueOrDefault("realm", string.Empty);
         var nonce = values.GetValueOrDefault("nonce", string.Empty);
         var ha1 = Md5($"{username}:{realm}:{password}");
@@ -173,11 +168,19 @@ internal sealed class SipMessage
         return values.TryGetValue("opaque", out var opaque) ? answer + $", opaque=\"{opaque}\"" : answer;
     }
 
-    public static string? Realm(string challenge) => SplitList(challenge.Trim()[(challenge.Trim().IndexOf(' ') + 1)..])
-        .Select(part => part.Split('=', 2))
-        .Where(pair => pair.Length == 2 && pair[0].Trim().Equals("realm", StringComparison.OrdinalIgnoreCase))
-        .Select(pair => pair[1].Trim().Trim('"'))
-        .FirstOrDefault();
+    public static string? Realm(string challenge) => ChallengeValues(challenge).GetValueOrDefault("realm");
+
+    /// <summary>The parameters of a Digest challenge (realm, nonce, qop, opaque…), unquoted.</summary>
+    private static Dictionary<string, string> ChallengeValues(string challenge)
+    {
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var part in SplitList(challenge.Trim()[(challenge.Trim().IndexOf(' ') + 1)..]))
+        {
+            var pair = part.Split('=', 2);
+            if (pair.Length == 2) values[pair[0].Trim()] = pair[1].Trim().Trim('"');
+        }
+        return values;
+    }
 
     private static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
 }

@@ -153,7 +153,7 @@ public sealed class Address
             .Select(p => ";" + p));
     }
 
-    internal string Uri => $"{Scheme}:{(Username is null ? string.Empty : Username + "@")}{Domain}{(Port > 0 ? ":" + Port : string.Empty)}{UriParameters}";
+    internal string Uri => BareUri + UriParameters;
 
     /// <summary>The URI without its parameters, as an address of record.</summary>
     internal string BareUri => $"{Scheme}:{(Username is null ? string.Empty : Username + "@")}{Domain}{(Port > 0 ? ":" + Port : string.Empty)}";
