@@ -719,6 +719,7 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
             }
 
             core.AddAllToConference();
+            _held = false;
             WriteLog($"CONFERENCE started calls={core.CallsNb}");
         }
     }

@@ -143,6 +143,7 @@ public sealed class SoftphoneTests : IDisposable
         await CallState(c, DesktopCallState.Connected, "segundo participante");
         a.StartConference();
         await CallState(b, DesktopCallState.Connected, "primeira chamada retomada na conferência");
+        await Until(() => !a.Snapshot.IsHeld, "conferência sem chamada em espera");
         a.Hangup();
         await CallState(b, DesktopCallState.Idle, "conferência encerrada para o primeiro");
         await CallState(c, DesktopCallState.Idle, "conferência encerrada para o segundo");
