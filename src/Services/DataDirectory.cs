@@ -2,7 +2,7 @@ namespace PrireTra.Desktop.Services;
 
 /// <summary>
 /// Where the program keeps its files: PRIRETRA_DATA_DIRECTORY when set, else the per-user local
-/// application data folder, as RecentCallStore does.
+/// application data folder.
 /// </summary>
 internal static class DataDirectory
 {

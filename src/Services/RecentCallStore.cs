@@ -6,13 +6,7 @@ namespace PrireTra.Desktop.Services;
 
 public static class RecentCallStore
 {
-    /// <summary>
-    /// PRIRETRA_DATA_DIRECTORY, when set, replaces the per-user local application data folder.
-    /// </summary>
-    private static readonly string FilePath = Path.Combine(
-        Environment.GetEnvironmentVariable("PRIRETRA_DATA_DIRECTORY")
-        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrireTra"),
-        "recent-calls.json");
+    private static readonly string FilePath = Path.Combine(DataDirectory.Path, "recent-calls.json");
     private const int MaximumEntries = 100;
 
     public static IReadOnlyList<RecentCallEntry> Load()

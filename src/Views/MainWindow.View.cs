@@ -501,7 +501,7 @@ public partial class MainWindow
     {
         var slider = new Slider { Minimum = 0, Maximum = 100 };
         slider.Bind(RangeBase.ValueProperty, new Binding(path) { Mode = BindingMode.TwoWay });
-        var value = Label(path, 11, Muted);
+        var value = new TextBlock { FontSize = 11, Foreground = Muted };
         value.Bind(TextBlock.TextProperty, new Binding(path) { StringFormat = "{0:0}%" });
         return new StackPanel { Children = { new DockPanel { Children = { Docked(value, Dock.Right), Hint(label) } }, slider } };
     }
