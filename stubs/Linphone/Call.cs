@@ -88,7 +88,7 @@ public sealed partial class Call
         var to = invite.Get("To") ?? string.Empty;
         var contact = Address.Parse(invite.Get("Contact") ?? from);
         var call = new Call(core, account, true, invite, account?.Server ?? source.From,
-            account?.Server is null ? (source.Link is null ? TransportType.Udp : TransportType.Tcp) : account.Transport,
+            account?.Server is null ? source.Transport : account.Transport,
             WithoutTag(to), WithoutTag(from), contact?.Uri ?? Address.Parse(from)?.Uri ?? string.Empty)
         {
             _inviteSource = source,
@@ -244,7 +244,7 @@ public sealed partial class Call
         var direction = remote switch
         {
             MediaDirection.SendOnly or MediaDirection.Inactive => held ? MediaDirection.Inactive : MediaDirection.RecvOnly,
-            MediaDirection.RecvOnly => held ? MediaDirection.SendOnly : MediaDirection.SendOnly,
+            MediaDirection.RecvOnly => MediaDirection.SendOnly,
             _ => held ? MediaDirection.SendOnly : MediaDirection.SendRecv,
         };
         return SdpMedia.Build(_core, _core.LocalAddressFor(_peer), _core.Port, CurrentParams?.VideoEnabled == true, direction);
@@ -313,21 +313,17 @@ public sealed partial class Call
     }
 
     /// <summary>The ACK of a non-2xx final response: hop by hop, in the INVITE's own transaction.</summary>
-    private static SipMessage FailureAck(SipMessage invite, SipMessage response)
-    {
-        var ack = SipMessage.Request("ACK", invite.Uri).Add("Via", invite.Get("Via")!);
-        foreach (var route in invite.GetAll("Route")) ack.Add("Route", route);
-        return ack.Add("Max-Forwards", "70").Add("From", invite.Get("From")!).Add("To", response.Get("To")!)
-            .Add("Call-ID", invite.CallId).Add("CSeq", $"{invite.CSeq} ACK");
-    }
+    private static SipMessage FailureAck(SipMessage invite, SipMessage response) => InInviteTransaction(invite, "ACK", response.Get("To")!);
 
-    private void SendCancel()
+    private void SendCancel() => _core.SendRequest(InInviteTransaction(_invite, "CANCEL", _invite.Get("To")!), _peer, _transport, _ => { });
+
+    /// <summary>A request with the INVITE's Via, routes, From, Call-ID and CSeq number.</summary>
+    private static SipMessage InInviteTransaction(SipMessage invite, string method, string to)
     {
-        var cancel = SipMessage.Request("CANCEL", _invite.Uri).Add("Via", _invite.Get("Via")!);
-        foreach (var route in _invite.GetAll("Route")) cancel.Add("Route", route);
-        cancel.Add("Max-Forwards", "70").Add("From", _invite.Get("From")!).Add("To", _invite.Get("To")!)
-            .Add("Call-ID", CallId).Add("CSeq", $"{_invite.CSeq} CANCEL");
-        _core.SendRequest(cancel, _peer, _transport, _ => { });
+        var request = SipMessage.Request(method, invite.Uri).Add("Via", invite.Get("Via")!);
+        foreach (var route in invite.GetAll("Route")) request.Add("Route", route);
+        return request.Add("Max-Forwards", "70").Add("From", invite.Get("From")!).Add("To", to)
+            .Add("Call-ID", invite.CallId).Add("CSeq", $"{invite.CSeq} {method}");
     }
 
     private void OnInviteResponse(SipMessage response)
@@ -479,9 +475,11 @@ public sealed partial class Call
                 Finish(CallState.End, "Call transferred");
                 _core.InviteAddressWithParams(target, new CallParams { Account = _account, MediaEncryption = _core.MediaEncryption });
                 break;
+            case "INFO" or "NOTIFY" or "UPDATE" or "OPTIONS":
+                _core.Respond(request, request.Response(200, "OK"), source);
+                break;
             default:
-                _core.Respond(request, request.Response(request.Method is "INFO" or "NOTIFY" or "UPDATE" or "OPTIONS" ? 200 : 501,
-                    request.Method is "INFO" or "NOTIFY" or "UPDATE" or "OPTIONS" ? "OK" : "Not Implemented"), source);
+                _core.Respond(request, request.Response(501, "Not Implemented"), source);
                 break;
         }
     }

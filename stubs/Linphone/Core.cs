@@ -30,7 +30,10 @@ public sealed class Account
 }
 
 /// <summary>Where a request came from, so that its responses go back the same way.</summary>
-internal sealed record Source(IPEndPoint From, TcpLink? Link);
+internal sealed record Source(IPEndPoint From, TcpLink? Link)
+{
+    public TransportType Transport => Link is null ? TransportType.Udp : TransportType.Tcp;
+}
 
 internal sealed class TcpLink(Socket socket, IPEndPoint remote)
 {
@@ -312,7 +315,7 @@ public sealed class Core
     {
         if (request.Method != "ACK")
             _served[request.Branch + request.Method] = (response, Environment.TickCount64 + 64 * T1);
-        TrySend(response, source.From, source.Link is null ? TransportType.Udp : TransportType.Tcp, source.Link);
+        TrySend(response, source.From, source.Transport, source.Link);
     }
 
     /// <summary>Sends one message; null when it went out, else why not.</summary>
@@ -442,7 +445,7 @@ public sealed class Core
         }
         if (message.Method != "ACK" && _served.TryGetValue(message.Branch + message.Method, out var served))
         {
-            if (served.Response is not null) TrySend(served.Response, source.From, source.Link is null ? TransportType.Udp : TransportType.Tcp, source.Link);
+            if (served.Response is not null) TrySend(served.Response, source.From, source.Transport, source.Link);
             return;
         }
         _dialogs.TryGetValue(message.CallId, out var dialog);
