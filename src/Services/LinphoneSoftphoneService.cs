@@ -633,7 +633,7 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
             var core = RequireCore();
             StopVideoPresentation(core);
             PublishEndedPresentation("Chamada encerrada");
-            core.CurrentCall?.Terminate();
+            (core.CurrentCall ?? core.Calls.FirstOrDefault())?.Terminate();
         }
     }
 
@@ -642,8 +642,7 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
         lock (_sync)
         {
             var core = RequireCore();
-            // MicEnabled is core-wide, not per call. _muted is cleared on Released, but the core
-            // keeps the microphone state it was given.
+            // MicEnabled is core-wide, not per call; Released clears _muted and enables it again.
             _muted = !_muted;
             core.MicEnabled = !_muted;
             Publish(_snapshot with { IsMuted = _muted });
@@ -655,7 +654,9 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
         lock (_sync)
         {
             var core = RequireCore();
-            var call = core.CurrentCall ?? throw new InvalidOperationException("Nenhuma chamada ativa.");
+            // The core reports no current call while the call is paused.
+            var call = core.CurrentCall ?? core.Calls.FirstOrDefault() ??
+                       throw new InvalidOperationException("Nenhuma chamada ativa.");
             // The flag is flipped only after Pause or Resume returns, so a throwing call leaves
             // _held unchanged.
             if (_held)
@@ -1206,6 +1207,14 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
     private void CallStateChanged(Core core, Linphone.Call call, CallState state, string message)
     {
         WriteLog($"CALL state={state} reason={call.Reason} message={message}");
+        // A leg that ends while another call remains, such as a refused conference invite or a
+        // second call declined by do-not-disturb, hands the surface to the remaining call.
+        if (state is CallState.Error or CallState.End &&
+            core.Calls.FirstOrDefault(other => other != call) is { } remaining)
+        {
+            call = remaining;
+            state = remaining.State;
+        }
         if (state == CallState.Connected &&
             _videoRequestedForCurrentCall)
         {
@@ -1409,11 +1418,13 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
             ConfigureLocalVideoPreview(core, false);
             _lastConfiguredPreviewWindow = nint.Zero;
             _muted = false;
+            core.MicEnabled = true;
             _held = false;
             _recording = false;
             _videoRequestedForCurrentCall = false;
             _videoUpgradeAttempted = false;
             _conferenceInvitePending = false;
+            _pendingRemoteH264Fmtp = null;
             ResetVideoRecovery();
             _callAccountId = string.Empty;
         }

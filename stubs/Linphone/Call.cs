@@ -48,7 +48,7 @@ public sealed partial class Call
     internal string CallId { get; }
     internal bool InConference { get; set; }
     internal long ForgetAt { get; private set; } = long.MaxValue;
-    internal CallState State { get; private set; } = CallState.Idle;
+    public CallState State { get; private set; } = CallState.Idle;
     public Reason Reason { get; private set; }
     public CallListener Listener { get; } = new();
     public CallParams? Params { get; private set; }

@@ -107,8 +107,8 @@ public sealed class Core
     public IEnumerable<Call> Calls => CallList.ToArray();
     public int CallsNb => CallList.Count;
 
-    /// <summary>The last call that is not held here, else the last call.</summary>
-    public Call? CurrentCall => CallList.LastOrDefault(c => c.State is not (CallState.Paused or CallState.Pausing)) ?? CallList.LastOrDefault();
+    /// <summary>The last call that is not held here; none while every call is held.</summary>
+    public Call? CurrentCall => CallList.LastOrDefault(c => c.State is not (CallState.Paused or CallState.Pausing));
 
     public VideoActivationPolicy VideoActivationPolicy
     {

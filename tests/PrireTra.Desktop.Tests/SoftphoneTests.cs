@@ -82,6 +82,10 @@ public sealed class SoftphoneTests : IDisposable
         await CallState(b, DesktopCallState.Connected, "destino retomado");
         Assert.Equal(DesktopCallState.Connected, a.Snapshot.Call);
         Assert.False(a.Snapshot.IsHeld);
+        a.ToggleHold();
+        await CallState(b, DesktopCallState.Paused, "destino em espera de novo");
+        a.Hangup();
+        await CallState(b, DesktopCallState.Idle, "chamada em espera encerrada");
     }
 
     [Fact]
@@ -94,6 +98,15 @@ public sealed class SoftphoneTests : IDisposable
         a.Call("201", false);
         await Until(() => a.Snapshot.Status == "Falha na chamada · Busy Here", "ocupado");
         Assert.Equal(DesktopCallState.Idle, b.Snapshot.Call);
+
+        var c = await Phone("202");
+        b.SetDoNotDisturb(false);
+        await Connect(a, b, "201");
+        b.SetDoNotDisturb(true);
+        c.Call("201", false);
+        await Until(() => c.Snapshot.Status == "Falha na chamada · Busy Here", "segunda chamada recusada como ocupado");
+        await Task.Delay(300);
+        Assert.Equal((DesktopCallState.Connected, "200"), (b.Snapshot.Call, b.Snapshot.RemoteNumber));
     }
 
     [Fact]
@@ -172,6 +185,7 @@ public sealed class SoftphoneTests : IDisposable
         await Connect(a, b, "201");
         a.ToggleMute();
         Assert.True(a.Snapshot.IsMuted);
+        Assert.False(CoreOf(a).MicEnabled);
         a.SendDtmf('5');
         Assert.Equal("Gravação iniciada.", a.ToggleRecording());
         Assert.True(a.Snapshot.IsRecording);
@@ -181,6 +195,8 @@ public sealed class SoftphoneTests : IDisposable
         Assert.False(a.Snapshot.IsRecording);
         await Task.Delay(300);
         Assert.Equal(DesktopCallState.Connected, b.Snapshot.Call);
+        a.Hangup();
+        await Until(() => CoreOf(a).MicEnabled, "microfone ligado de novo para a próxima chamada");
     }
 
     [Fact]

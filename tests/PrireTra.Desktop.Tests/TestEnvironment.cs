@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -96,6 +97,10 @@ public static class TestEnvironment
         await phone.RegisterAsync(credentials);
         return phone;
     }
+
+    /// <summary>The engine a phone drives, to read what the surface does not show.</summary>
+    public static Linphone.Core CoreOf(LinphoneSoftphoneService phone) =>
+        (Linphone.Core)typeof(LinphoneSoftphoneService).GetField("_core", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(phone)!;
 
     public static SipCredentials Pbx(string user, string? password = null, string transport = "udp") =>
         new("127.0.0.1", user, password ?? "senha" + user, transport == "tls", "Ramal " + user, transport);
