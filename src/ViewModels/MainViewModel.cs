@@ -216,7 +216,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            AutoStartService.SetEnabled(StartWithSystem);
+            // A failing autostart entry must not keep the engine from starting.
+            try { AutoStartService.SetEnabled(StartWithSystem); } catch { }
             // Do-not-disturb goes first, so the engine's first snapshot already carries it. Engine
             // initialisation runs off the UI thread; audio preferences and devices are applied only
             // after it completes.
@@ -877,9 +878,19 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         // remain.
         var remaining = _vault.Accounts.Where(a => a.Id != selected.Id).ToArray();
         var nextId = remaining.FirstOrDefault()?.Id ?? string.Empty;
+        var previousVault = _vault;
         _vault = new SipAccountVault(remaining, nextId);
-        await _credentialStore.SaveVaultAsync(_vault);
-        await _softphone.ConfigureAccountsAsync(remaining, nextId);
+        try
+        {
+            await _credentialStore.SaveVaultAsync(_vault);
+            await _softphone.ConfigureAccountsAsync(remaining, nextId);
+        }
+        catch (Exception exception)
+        {
+            _vault = previousVault;
+            ShowNotification(exception.Message);
+            return;
+        }
         var selectedReplacement = remaining.FirstOrDefault();
         if (selectedReplacement is not null)
         {
@@ -1225,6 +1236,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         _softphone.SetKeyTonesEnabled(KeyTonesEnabled);
         _softphone.SetRingbackEnabled(RingbackEnabled);
         _softphone.SetIncomingRingtoneEnabled(IncomingRingtoneEnabled);
+        // The devices chosen in an earlier session; the engine ignores an id it no longer lists.
+        if (_preferredInputDeviceId is not null) _softphone.SelectInput(_preferredInputDeviceId);
+        if (_preferredOutputDeviceId is not null) _softphone.SelectOutput(_preferredOutputDeviceId);
     }
 
     partial void OnIsOnlineChanged(bool value)

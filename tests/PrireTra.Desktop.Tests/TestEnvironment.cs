@@ -69,9 +69,9 @@ public static class TestEnvironment
     /// A view model as the program starts it, once its start-up has run: ready to activate, or
     /// registering its stored accounts.
     /// </summary>
-    public static async Task<MainViewModel> StartViewModel()
+    public static async Task<MainViewModel> StartViewModel(LinphoneSoftphoneService? phone = null)
     {
-        var viewModel = new MainViewModel();
+        var viewModel = phone is null ? new MainViewModel() : new MainViewModel(phone, new ProvisioningClient(new HttpClient()), new SecureCredentialStore());
         try { await Until(() => viewModel.StatusText is not ("Preparando telefonia" or "Offline"), "telefonia iniciada", 30); }
         catch (TimeoutException timeout) { throw new TimeoutException($"{timeout.Message} ({viewModel.StatusText} / {viewModel.StatusDetail})"); }
         return viewModel;

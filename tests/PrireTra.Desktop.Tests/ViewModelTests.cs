@@ -104,6 +104,15 @@ public sealed class ViewModelTests
         viewModel = await StartViewModel();
         await Until(() => viewModel.AccountsSummary == "2/2 conta(s) online", "contas de volta após reiniciar");
         Assert.Equal("Ramal 200", viewModel.ActiveExtension);
+        var vaultFile = Path.Combine(DataDirectory, "vault.json");
+        var stored = File.ReadAllBytes(vaultFile);
+        File.Delete(vaultFile);
+        Directory.CreateDirectory(vaultFile);
+        await viewModel.ForgetAccountCommand.ExecuteAsync(null);
+        Assert.Contains("vault.json", viewModel.Notification);
+        Assert.Equal("Ramal 200", viewModel.ActiveExtension);
+        Directory.Delete(vaultFile);
+        File.WriteAllBytes(vaultFile, stored);
         await viewModel.ForgetAccountCommand.ExecuteAsync(null);
         Assert.Equal("Conta Ramal 200 removida deste computador.", viewModel.Notification);
         await Until(() => viewModel.AccountsSummary == "1/1 conta(s) online", "uma conta restante");
@@ -255,10 +264,14 @@ public sealed class ViewModelTests
         viewModel.KeyTonesEnabled = false;
         viewModel.RingbackEnabled = false;
         viewModel.StartWithSystem = false;
+        viewModel.SelectedInput = null;
+        viewModel.SelectedInput = viewModel.InputDevices[0];
         viewModel.PreviewKeyToneCommand.Execute(null);
         viewModel.Dispose();
 
-        viewModel = await StartViewModel();
+        var phone = new LinphoneSoftphoneService();
+        viewModel = await StartViewModel(phone);
+        Assert.Equal("Microfone (substituto)", CoreOf(phone).InputAudioDevice?.DeviceName);
         Assert.Equal((40d, 55d, false, false, true, false), (viewModel.SpeakerVolume, viewModel.MicrophoneVolume,
             viewModel.KeyTonesEnabled, viewModel.RingbackEnabled, viewModel.IncomingRingtoneEnabled, viewModel.StartWithSystem));
         Assert.Equal(viewModel.InputDevices[0].Id, DesktopPreferencesStore.Load().InputDeviceId ?? viewModel.InputDevices[0].Id);
