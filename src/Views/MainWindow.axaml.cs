@@ -184,9 +184,11 @@ public partial class MainWindow : Window
         video.VideoHostClosed += () => _viewModel?.DetachVideoHostWindow();
         video.Closing += (_, args) =>
         {
-            // The video window may close for real only when this window closes it, or when the
-            // call or its video has ended; otherwise the user's close just minimizes it.
-            if (_closingVideoWindow || _viewModel?.IsInCall != true || !_viewModel.HasVideo)
+            // The video window may close for real when this window closes it, on shutdown or with
+            // its owner, or when the call or its video has ended; otherwise the user's close just
+            // minimizes it.
+            if (args.CloseReason != WindowCloseReason.WindowClosing ||
+                _closingVideoWindow || _viewModel?.IsInCall != true || !_viewModel.HasVideo)
                 return;
             args.Cancel = true;
             video.WindowState = WindowState.Minimized;

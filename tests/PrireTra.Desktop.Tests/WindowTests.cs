@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -52,8 +53,11 @@ public sealed class WindowTests
             Assert.Equal(2, viewModel.Contacts.Count);
             Assert.True(viewModel.IsSettingsOpen);
             await Until(() => window.OwnedWindows.OfType<VideoCallWindow>().Any(), "janela de vídeo aberta");
+            // The system ending the session closes the window together with its video window.
+            var closing = typeof(Window).GetMethod("HandleClosing", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            Assert.False((bool)closing.Invoke(window, [WindowCloseReason.OSShutdown])!);
+            Assert.Empty(window.OwnedWindows);
             viewModel.Dispose();
-            window.Close();
         }
         finally
         {
