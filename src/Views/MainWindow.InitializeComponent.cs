@@ -5,26 +5,28 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+
 namespace PrireTra.Desktop.Views
 {
-    public partial class MainWindow : global::Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
-        static void InitializeComponent(MainWindow __that)
+        static void InitializeComponent(MainWindow window)
         {
             if (rootBuilder is not null)
             {
-                rootBuilder(__that);
+                rootBuilder(window);
                 return;
             }
-            df(global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), __that);
+            BuildContent(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), window);
         }
         private partial class MainWindowViewBuilder
         {
-            public static object Build2(global::System.IServiceProvider serviceProvider)
+            public static object BuildContactCardTemplate(IServiceProvider serviceProvider)
             {
                 var root = new Border();
-                root.Background = new ImmutableSolidColorBrush(4278853682);
-                root.BorderBrush = new ImmutableSolidColorBrush(4279976537);
+                root.Background = new ImmutableSolidColorBrush(0xFF0A2032);
+                root.BorderBrush = new ImmutableSolidColorBrush(0xFF1B4259);
                 root.BorderThickness = new Thickness(1, 1, 1, 1);
                 root.CornerRadius = new CornerRadius(14, 14, 14, 14);
                 root.Padding = new Thickness(15, 15, 15, 15);
@@ -33,7 +35,6 @@ namespace PrireTra.Desktop.Views
                 var grid = new Grid();
                 root.Child = grid;
                 var columns = new ColumnDefinitions();
-                columns.Capacity = 3;
                 // The badge and button take their own width, and the details column takes what is
                 // left. Long text squeezes the middle, not the button.
                 columns.Add(new ColumnDefinition(0, GridUnitType.Auto));
@@ -55,7 +56,7 @@ namespace PrireTra.Desktop.Views
                 var avatarText = new TextBlock();
                 avatar.Child = avatarText;
                 avatarText.Bind(TextBlock.TextProperty, new Binding("Initials"));
-                avatarText.Foreground = new ImmutableSolidColorBrush(4278456860);
+                avatarText.Foreground = new ImmutableSolidColorBrush(0xFF04121C);
                 avatarText.FontWeight = FontWeight.Bold;
                 avatarText.HorizontalAlignment = HorizontalAlignment.Center;
                 avatarText.VerticalAlignment = VerticalAlignment.Center;
@@ -66,16 +67,16 @@ namespace PrireTra.Desktop.Views
                 details.Margin = new Thickness(13, 0, 13, 0);
                 details.VerticalAlignment = VerticalAlignment.Center;
 
-                var message = new TextBlock();
-                details.Children.Add(message);
-                message.Bind(TextBlock.TextProperty, new Binding("Name"));
-                message.FontWeight = FontWeight.SemiBold;
+                var nameText = new TextBlock();
+                details.Children.Add(nameText);
+                nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+                nameText.FontWeight = FontWeight.SemiBold;
 
-                var subMessage = new TextBlock();
-                details.Children.Add(subMessage);
-                subMessage.Bind(TextBlock.TextProperty, new Binding("Department"));
-                subMessage.Foreground = new ImmutableSolidColorBrush(4286487726);
-                subMessage.FontSize = 11;
+                var departmentText = new TextBlock();
+                details.Children.Add(departmentText);
+                departmentText.Bind(TextBlock.TextProperty, new Binding("Department"));
+                departmentText.Foreground = new ImmutableSolidColorBrush(0xFF7E9CAE);
+                departmentText.FontSize = 11;
 
                 var button = new Button();
                 grid.Children.Add(button);

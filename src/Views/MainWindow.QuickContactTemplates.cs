@@ -13,9 +13,9 @@ public partial class MainWindow : Window
     private partial class MainWindowViewBuilder
     {
         // Card of a quick contact in the list: badge, name/department and number
-        public static object BuildVoiceItemTemplate(IServiceProvider serviceProvider)
+        public static object BuildQuickDialTemplate(IServiceProvider serviceProvider)
         {
-            // Stretch lets the grid span the full button width, so the label column sits at the
+            // Stretch lets the grid span the full button width, so the number column sits at the
             // right edge instead of after the text.
             var button = new Button
             {
@@ -77,23 +77,23 @@ public partial class MainWindow : Window
             name.Bind(TextBlock.TextProperty, new Binding("Name"));
             info.Children.Add(name);
 
-            var description = new TextBlock
+            var departmentText = new TextBlock
             {
                 FontSize   = 9,
                 Foreground = new ImmutableSolidColorBrush(0xFF7895A8u)
             };
-            description.Bind(TextBlock.TextProperty, new Binding("Department"));
-            info.Children.Add(description);
+            departmentText.Bind(TextBlock.TextProperty, new Binding("Department"));
+            info.Children.Add(departmentText);
 
-            var label = new TextBlock
+            var numberText = new TextBlock
             {
                 Foreground        = new ImmutableSolidColorBrush(0xFF49DCE9u),
                 FontSize          = 11,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(label, 2);
-            label.Bind(TextBlock.TextProperty, new Binding("Number"));
-            grid.Children.Add(label);
+            Grid.SetColumn(numberText, 2);
+            numberText.Bind(TextBlock.TextProperty, new Binding("Number"));
+            grid.Children.Add(numberText);
 
             return button;
         }
@@ -114,13 +114,13 @@ public partial class MainWindow : Window
             name.Bind(TextBlock.TextProperty, new Binding("Name"));
             info.Children.Add(name);
 
-            var label = new TextBlock
+            var numberText = new TextBlock
             {
                 FontSize   = 8,
                 Foreground = new ImmutableSolidColorBrush(0xFF7F9EAFu)
             };
-            label.Bind(TextBlock.TextProperty, new Binding("Number"));
-            info.Children.Add(label);
+            numberText.Bind(TextBlock.TextProperty, new Binding("Number"));
+            info.Children.Add(numberText);
 
             var removeButton = new Button { Padding = new Thickness(7, 3, 7, 3) };
             Grid.SetColumn(removeButton, 1);

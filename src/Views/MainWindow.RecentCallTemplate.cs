@@ -16,7 +16,7 @@ public partial class MainWindow : Window
         /// Builds one recent-call card. No binding names a source, so all of them resolve against the
         /// DataContext the card inherits, one call item per card.
         /// </summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildRecentCallTemplate(IServiceProvider serviceProvider)
         {
             var card = new Border
             {
@@ -82,25 +82,25 @@ public partial class MainWindow : Window
             Grid.SetColumn(statusPanel, 2);
             statusPanel.HorizontalAlignment = HorizontalAlignment.Right;
 
-            var timerText = new TextBlock();
-            statusPanel.Children.Add(timerText);
-            timerText.Bind(TextBlock.TextProperty, new Binding("Time"));
+            var timeText = new TextBlock();
+            statusPanel.Children.Add(timeText);
+            timeText.Bind(TextBlock.TextProperty, new Binding("Time"));
 
-            var debugText = new TextBlock();
-            statusPanel.Children.Add(debugText);
-            debugText.Bind(TextBlock.TextProperty, new Binding("Status"));
-            debugText.Foreground = new ImmutableSolidColorBrush(0xFF6F8EA1);
-            debugText.FontSize = 10;
-            debugText.HorizontalAlignment = HorizontalAlignment.Right;
+            var statusText = new TextBlock();
+            statusPanel.Children.Add(statusText);
+            statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
+            statusText.Foreground = new ImmutableSolidColorBrush(0xFF6F8EA1);
+            statusText.FontSize = 10;
+            statusText.HorizontalAlignment = HorizontalAlignment.Right;
 
-            var hangupButton = new Button();
-            grid.Children.Add(hangupButton);
-            Grid.SetColumn(hangupButton, 3);
-            hangupButton.Classes.Add("ghost");
+            var deleteButton = new Button();
+            grid.Children.Add(deleteButton);
+            Grid.SetColumn(deleteButton, 3);
+            deleteButton.Classes.Add("ghost");
             // The card's DataContext is a single call, so the command is looked up on the
             // enclosing Window's DataContext instead. A card not hosted in a Window gets no
             // command.
-            hangupButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteRecentCallCommand")
+            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteRecentCallCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -109,11 +109,11 @@ public partial class MainWindow : Window
             });
             // An empty-path binding passes the card's own DataContext, the call item, as the
             // parameter, which lets one shared command know which call to delete.
-            hangupButton.Bind(Button.CommandParameterProperty, new Binding());
-            hangupButton.Padding = new Thickness(8, 4, 8, 4);
-            hangupButton.Margin = new Thickness(8, 0, 0, 0);
-            ToolTip.SetTip(hangupButton, "Apagar esta chamada");
-            hangupButton.Content = new TextBlock
+            deleteButton.Bind(Button.CommandParameterProperty, new Binding());
+            deleteButton.Padding = new Thickness(8, 4, 8, 4);
+            deleteButton.Margin = new Thickness(8, 0, 0, 0);
+            ToolTip.SetTip(deleteButton, "Apagar esta chamada");
+            deleteButton.Content = new TextBlock
             {
                 Text = "×",
                 Foreground = new ImmutableSolidColorBrush(0xFFFF8AA2),

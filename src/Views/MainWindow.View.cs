@@ -27,7 +27,7 @@ public partial class MainWindow
     private static readonly IBrush Card = new SolidColorBrush(Color.Parse("#0A2032"));
     private static readonly IBrush CardBorder = new SolidColorBrush(Color.Parse("#1B4259"));
 
-    private static void df(IServiceProvider serviceProvider, MainWindow window)
+    private static void BuildContent(IServiceProvider serviceProvider, MainWindow window)
     {
         window.Width = 440;
         window.Height = 860;
@@ -264,7 +264,7 @@ public partial class MainWindow
         calls.Bind(IsVisibleProperty, new Binding("IsDialEntryVisible"));
         calls.Bind(IsEnabledProperty, new Binding("CanStartCall"));
 
-        var quickDial = List("Contacts", MainWindowViewBuilder.BuildVoiceItemTemplate, serviceProvider);
+        var quickDial = List("Contacts", MainWindowViewBuilder.BuildQuickDialTemplate, serviceProvider);
         var quickDialPanel = new StackPanel { Spacing = 6, Children = { Label("SmartLineName", 11, Accent), quickDial } };
         quickDialPanel.Bind(IsVisibleProperty, new Binding("HasQuickContacts"));
 
@@ -277,7 +277,7 @@ public partial class MainWindow
     {
         var empty = Hint("Nenhum contato rápido. Adicione em Configurações.");
         empty.Bind(IsVisibleProperty, new Binding("!HasQuickContacts"));
-        var section = new StackPanel { Children = { List("Contacts", MainWindowViewBuilder.Build2, serviceProvider), empty } };
+        var section = new StackPanel { Children = { List("Contacts", MainWindowViewBuilder.BuildContactCardTemplate, serviceProvider), empty } };
         section.Bind(IsVisibleProperty, new Binding("IsContactsVisible"));
         return section;
     }
@@ -289,7 +289,7 @@ public partial class MainWindow
         clear.Bind(IsVisibleProperty, new Binding("HasRecentCalls"));
         var empty = Hint("Nenhuma chamada recente.");
         empty.Bind(IsVisibleProperty, new Binding("!HasRecentCalls"));
-        var section = new StackPanel { Spacing = 6, Children = { clear, List("RecentCalls", MainWindowViewBuilder.BuildContent, serviceProvider), empty } };
+        var section = new StackPanel { Spacing = 6, Children = { clear, List("RecentCalls", MainWindowViewBuilder.BuildRecentCallTemplate, serviceProvider), empty } };
         section.Bind(IsVisibleProperty, new Binding("IsRecentsVisible"));
         return section;
     }
