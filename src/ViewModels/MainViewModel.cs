@@ -10,17 +10,17 @@ namespace PrireTra.Desktop.ViewModels;
 
 public partial class MainViewModel : ViewModelBase, IDisposable
 {
-    public bool IsFoaEdition => false;
+    public bool IsFoaEdition => BrandingInfo.IsFoaEdition;
     public bool IsCalreRexEdition => false;
-    public bool IsAutomotiveEdition => false;
+    public bool IsAutomotiveEdition => BrandingInfo.IsAutomotiveEdition;
     public bool IsStandardEdition => !IsFoaEdition && !IsCalreRexEdition && !IsAutomotiveEdition;
-    public string WindowTitle => "PrireTra";
-    public string AppHeaderText => "PrireTra · 1.0.30";
-    public string HdLabel => "PELROBEX HD";
+    public string WindowTitle => BrandingInfo.AppName;
+    public string AppHeaderText => BrandingInfo.AppHeader;
+    public string HdLabel => BrandingInfo.HdName;
     public string VoiceButtonSubtitle => BrandingInfo.VoiceButtonSubtitle;
     public string QualityTitle => BrandingInfo.QualityTitle;
     public string ActivationSubtitle => BrandingInfo.ActivationSubtitle;
-    public string SmartLineName => "PELROBEX SmartLine";
+    public string SmartLineName => BrandingInfo.SmartLineName;
     public string SettingsFooterText => BrandingInfo.SettingsFooter;
     public string StartupTooltip => "PrireTra inicia minimizado e mantém todas as contas protegidas prontas para receber chamadas";
 
@@ -92,7 +92,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [ObservableProperty] private string callDuration = "00:00";
     [ObservableProperty] private string callStatusText = "Preparando chamada";
     [ObservableProperty] private string activeExtension = "Nenhum ramal ativado";
-    [ObservableProperty] private string activeName = "PrireTra Desktop";
+    [ObservableProperty] private string activeName = BrandingInfo.DesktopName;
     [ObservableProperty] private SipAccountStatus? selectedSipAccount;
     [ObservableProperty] private bool canSwitchAccount = true;
     [ObservableProperty] private string accountsSummary = "Nenhuma conta SIP";
@@ -414,7 +414,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             var enabled = !IsDoNotDisturb;
             _softphone.SetDoNotDisturb(enabled);
             IsDoNotDisturb = enabled;
-            SaveAudioPreferences();
+            SavePreferences();
             ShowNotification(enabled
                 ? "Não Perturbe ativado. Novas chamadas serão recusadas como ocupado."
                 : "Não Perturbe desativado. Chamadas voltarão a tocar normalmente.");
@@ -900,7 +900,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         else
         {
             ActiveExtension = "Nenhum ramal ativado";
-            ActiveName = "PrireTra Desktop";
+            ActiveName = BrandingInfo.DesktopName;
             Contacts.Clear();
             HasQuickContacts = false;
             IsSettingsOpen = false;
@@ -1058,7 +1058,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         // is picked again when it is present.
         var inputId = SelectedInput?.Id ?? _preferredInputDeviceId;
         var outputId = SelectedOutput?.Id ?? _preferredOutputDeviceId;
-        var sourceEndpoints = (IReadOnlyList<AudioEndpoint>)_softphone.AudioDevices;
+        var sourceEndpoints = _softphone.AudioDevices;
         if (_previewMode) sourceEndpoints = WindowsAudioDeviceCatalog.GetActiveEndpoints();
 
         // Repopulating the lists changes SelectedInput/SelectedOutput. This flag keeps those
@@ -1251,37 +1251,37 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     partial void OnSpeakerVolumeChanged(double value)
     {
         try { _softphone.SetSpeakerVolume(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnMicrophoneVolumeChanged(double value)
     {
         try { _softphone.SetMicrophoneVolume(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnKeyTonesEnabledChanged(bool value)
     {
         try { _softphone.SetKeyTonesEnabled(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnRingbackEnabledChanged(bool value)
     {
         try { _softphone.SetRingbackEnabled(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnIncomingRingtoneEnabledChanged(bool value)
     {
         try { _softphone.SetIncomingRingtoneEnabled(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnStartWithSystemChanged(bool value)
     {
         try { if (!_previewMode) AutoStartService.SetEnabled(value); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
     partial void OnSelectedSipAccountChanged(SipAccountStatus? value)
     {
@@ -1299,7 +1299,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             return;
         _preferredInputDeviceId = value.Id;
         try { if (!_previewMode) _softphone.SelectInput(value.Id); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
     partial void OnSelectedOutputChanged(AudioEndpoint? value)
@@ -1308,10 +1308,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             return;
         _preferredOutputDeviceId = value.Id;
         try { if (!_previewMode) _softphone.SelectOutput(value.Id); } catch { }
-        SaveAudioPreferences();
+        SavePreferences();
     }
 
-    private void SaveAudioPreferences()
+    private void SavePreferences()
     {
         // Preview mode never writes preferences, so preview runs cannot alter the stored settings.
         if (_previewMode) return;
