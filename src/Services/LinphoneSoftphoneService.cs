@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using PrireTra.Desktop.Models;
 using Linphone;
 
@@ -62,7 +61,7 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
     private nint _lastConfiguredPreviewWindow = nint.Zero;
     private nint _nativePreviewWindowId = nint.Zero;
     private nint _videoHostWindow = nint.Zero;
-    private int _videoHostToolbarHeight = 58;
+    private int _videoHostToolbarHeight = Views.VideoCallWindow.ToolbarHeight;
     private bool _conferenceInvitePending;
     private DateTimeOffset _videoWindowPromoteUntil = DateTimeOffset.MinValue;
     private bool _videoWindowPromoted;
@@ -1012,7 +1011,8 @@ public sealed class LinphoneSoftphoneService : ISoftphoneService, IDisposable
         lock (_sync)
         {
             _videoHostWindow = hostWindow;
-            // A toolbar height of zero or below keeps the previous value, 58 until first set.
+            // A toolbar height of zero or below keeps the previous value, the video window's own
+            // until first set.
             if (toolbarHeight > 0)
             {
                 _videoHostToolbarHeight = toolbarHeight;

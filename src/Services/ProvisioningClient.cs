@@ -84,7 +84,6 @@ public sealed class ProvisioningClient
         using var response = await _httpClient.SendAsync(message, ct);
         // Cancel is best effort: a non-success status is ignored, though network errors still
         // throw.
-        _ = response.IsSuccessStatusCode;
     }
 
     private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken ct)
