@@ -29,7 +29,7 @@ public partial class MainWindow : Window
             };
 
             // Only the Star column stretches, so title and subtitle get whatever width is left
-            // after the badge, the timer block and the button take their content size.
+            // after the badge, the time and status block and the button take their content size.
             var grid = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions
